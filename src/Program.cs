@@ -1,0 +1,349 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Security;
+using System.Security.Cryptography;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using System.ServiceProcess;
+using Microsoft.Win32;
+
+namespace RalvaFen
+{
+    static class UnattendedAgent
+    {
+        const string TaskName = "RenveRio Assistenza - manutenzione autorizzata";
+        const string ScriptSha = "52d06b9d86a21331b9f9fd7e597d476b898bd8774f4d0702d3c172ea9a3932a1";
+        static string Post(string uri, string path, Dictionary<string, object> data)
+        {
+            using(WebClient client=new WebClient())
+            {
+                client.Encoding = Encoding.UTF8;
+                client.Headers[HttpRequestHeader.ContentType]="application/json";
+                return client.UploadString(uri.TrimEnd('/')+path,"POST",Program.Json.Serialize(data));
+            }
+        }
+        internal static void ValidateRelay(string relay)
+        {
+            Uri parsed;
+            if(!Uri.TryCreate(relay,UriKind.Absolute,out parsed)||!String.IsNullOrEmpty(parsed.UserInfo)||
+               (parsed.Scheme!=Uri.UriSchemeHttps&&
+                (parsed.Scheme!=Uri.UriSchemeHttp||(parsed.Host!="localhost"&&parsed.Host!="127.0.0.1")||parsed.Port!=8790)))
+                throw new InvalidOperationException("Solo HTTPS per l'agente remoto. HTTP consentito su localhost:8790 per collaudo.");
+        }
+        static readonly string Enrollment=Path.Combine(Program.DataDir,"agent-config.bin");
+        static readonly string ReceiptFile=Path.Combine(Program.DataDir,"agent-ultima-richiesta.bin");
+        internal sealed class Receipt{public string RequestId="";public bool Completed;public string Report="";}
+        static Receipt ReadReceipt()
+        {
+            if(!File.Exists(ReceiptFile))return null;
+            // An unreadable or corrupt receipt is treated as absent.
+            try{return Program.Json.Deserialize<Receipt>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(ReceiptFile),null,DataProtectionScope.LocalMachine)));}
+            catch{return null;}
+        }
+        static void WriteReceipt(Receipt value)
+        {
+            byte[] bytes=Encoding.UTF8.GetBytes(Program.Json.Serialize(value));
+            File.WriteAllBytes(ReceiptFile,ProtectedData.Protect(bytes,null,DataProtectionScope.LocalMachine));
+        }
+        internal sealed class Config
+        {
+            public string Relay="";
+            public string Session="";
+            public string Token="";
+        }
+        static Config Load()
+        {
+            if(!File.Exists(Enrollment))return null;
+            byte[] plain=ProtectedData.Unprotect(File.ReadAllBytes(Enrollment),null,DataProtectionScope.LocalMachine);
+            return Program.Json.Deserialize<Config>(Encoding.UTF8.GetString(plain));
+        }
+        static bool IsAdmin()
+        {
+            using(WindowsIdentity id=WindowsIdentity.GetCurrent()) return new WindowsPrincipal(id).IsInRole(WindowsBuiltInRole.Administrator);
+        }
+        internal static void InstallFromFile(string file)
+        {
+            if(!IsAdmin())throw new InvalidOperationException("Elevazione amministratore richiesta.");
+            try
+            {
+                byte[] protectedData=File.ReadAllBytes(file);
+                byte[] plain=ProtectedData.Unprotect(protectedData,null,DataProtectionScope.LocalMachine);
+                var config=Program.Json.Deserialize<Config>(Encoding.UTF8.GetString(plain));
+                if(config==null)throw new InvalidDataException("Configurazione non valida.");
+                InstallCore(config);
+            }
+            finally{try{File.Delete(file);}catch{}}
+        }
+        internal static void Install(string relay, string session, string agentToken)
+        {
+            ValidateRelay(relay);
+            var state=Program.LoadState();
+            if(!state.Enabled||!state.MaintenanceGranted)
+                throw new InvalidOperationException("Permesso cliente per manutenzione incustodita non presente.");
+            if(String.IsNullOrWhiteSpace(session)||String.IsNullOrWhiteSpace(agentToken))
+                throw new InvalidOperationException("Token cliente non valido.");
+            var config=new Config{Relay=relay,Session=session,Token=agentToken};
+            // When not elevated, the configuration is handed to an elevated copy of this program
+            // through a temporary file instead of the command line, so the token never appears in
+            // process arguments.
+            if(IsAdmin()){InstallCore(config);return;}
+            string temp=Path.Combine(Path.GetTempPath(),"RenveRio-Agent-"+Guid.NewGuid().ToString("N")+".tmp");
+            try
+            {
+                // LocalMachine scope lets the elevated process, which may run under another
+                // administrator account, decrypt the file.
+                byte[] protectedConfig=ProtectedData.Protect(Encoding.UTF8.GetBytes(Program.Json.Serialize(config)),null,DataProtectionScope.LocalMachine);
+                File.WriteAllBytes(temp,protectedConfig);
+                FileSecurity sec=new FileSecurity();
+                // Inherited permissions are dropped and only the current user, SYSTEM and
+                // Administrators get access to the temporary file.
+                sec.SetAccessRuleProtection(true,false);
+                foreach(SecurityIdentifier sid in new[]{WindowsIdentity.GetCurrent().User,new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null)})
+                    sec.AddAccessRule(new FileSystemAccessRule(sid,FileSystemRights.FullControl,AccessControlType.Allow));
+                File.SetAccessControl(temp,sec);
+                using(var p=Process.Start(new ProcessStartInfo(Application.ExecutablePath,"--install-agent "+Program.Quote(temp)){UseShellExecute=true,Verb="runas"}))
+                {
+                    p.WaitForExit();
+                    if(p.ExitCode!=0)throw new InvalidOperationException("Installazione agente non riuscita, codice: "+p.ExitCode);
+                }
+            }
+            finally{try{File.Delete(temp);}catch{}}
+        }
+        static void InstallCore(Config config)
+        {
+            ValidateRelay(config.Relay);
+            var state=Program.LoadState();
+            // Consent is checked again at this point because time may have passed while the
+            // elevation prompt was shown.
+            if(!state.Enabled||!state.MaintenanceGranted)throw new InvalidOperationException("Autorizzazione incustodita non piu valida.");
+            if(!File.Exists(Program.AppPath))throw new FileNotFoundException("Installazione RenveRio non completa",Program.AppPath);
+            byte[] protectedConfig=ProtectedData.Protect(Encoding.UTF8.GetBytes(Program.Json.Serialize(config)),null,DataProtectionScope.LocalMachine);
+            File.WriteAllBytes(Enrollment,protectedConfig);
+            ExtractRepairScript();
+            // The task runs as SYSTEM at boot, has no time limit, and ignores new instances while
+            // one is already running.
+            string xml="<?xml version=\"1.0\" encoding=\"UTF-16\"?><Task version=\"1.2\" xmlns=\"http://schemas.microsoft.com/windows/2004/02/mit/task\"><Triggers><BootTrigger><Enabled>true</Enabled></BootTrigger></Triggers><Principals><Principal id=\"System\"><UserId>S-1-5-18</UserId><LogonType>ServiceAccount</LogonType><RunLevel>HighestAvailable</RunLevel></Principal></Principals><Settings><MultipleInstancesPolicy>IgnoreNew</MultipleInstancesPolicy><DisallowStartIfOnBatteries>false</DisallowStartIfOnBatteries><StopIfGoingOnBatteries>false</StopIfGoingOnBatteries><StartWhenAvailable>true</StartWhenAvailable><ExecutionTimeLimit>PT0S</ExecutionTimeLimit></Settings><Actions Context=\"System\"><Exec><Command>"+SecurityElement.Escape(Program.AppPath)+"</Command><Arguments>--agent-worker</Arguments></Exec></Actions></Task>";
+            string taskXml=Path.Combine(Program.DataDir,"agente-incustodito.xml");
+            // The file is written as UTF-16 to match the encoding declared in the XML header.
+            File.WriteAllText(taskXml,xml,Encoding.Unicode);
+            using(Process p=Process.Start(new ProcessStartInfo("schtasks.exe","/Create /F /TN "+Program.Quote(TaskName)+" /XML "+Program.Quote(taskXml)){UseShellExecute=false,CreateNoWindow=true,RedirectStandardError=true,RedirectStandardOutput=true}))
+            {
+                // Both streams are read before waiting on exit so schtasks cannot block on a full
+                // pipe.
+                string output=p.StandardOutput.ReadToEnd()+p.StandardError.ReadToEnd();
+                p.WaitForExit(30000);
+                if(p.ExitCode!=0)throw new InvalidOperationException("Impossibile installare attività incustodita (richiesti privilegi admin): "+output);
+            }
+            // The task is started at once so the worker begins polling without waiting for a
+            // reboot.
+            using(Process p=Process.Start(new ProcessStartInfo("schtasks.exe","/Run /TN "+Program.Quote(TaskName)){UseShellExecute=false,CreateNoWindow=true}))p.WaitForExit(30000);
+        }
+        internal static void StopTask()
+        {
+            try
+            {
+                var config=Load();
+                // The relay is told first, while the enrollment file still holds the session and
+                // token needed to cancel.
+                if(config!=null)Post(config.Relay,"/cancel",new Dictionary<string,object>{{"session",config.Session},{"token",config.Token}});
+            }
+            catch{}
+            // The running task is ended before it is deleted; each step ignores its own failure so
+            // cleanup continues.
+            string[] commands={"/End /TN "+Program.Quote(TaskName),"/Delete /F /TN "+Program.Quote(TaskName)};
+            foreach(string cmd in commands)
+            {
+                try{using(Process p=Process.Start(new ProcessStartInfo("schtasks.exe",cmd){UseShellExecute=false,CreateNoWindow=true}))p.WaitForExit(15000);}catch{}
+            }
+            try{if(File.Exists(Enrollment))File.Delete(Enrollment);}catch{}
+            try{if(File.Exists(ReceiptFile))File.Delete(ReceiptFile);}catch{}
+        }
+        static string ExtractRepairScript()
+        {
+            string script=Path.Combine(Program.DataDir,"RenveRio-Repair-Agent.ps1");
+            using(Stream input=Assembly.GetExecutingAssembly().GetManifestResourceStream("RepairScript.ps1"))
+            {
+                if(input==null)throw new InvalidOperationException("Script riparazione non incluso nell'EXE.");
+                using(FileStream output=File.Create(script))input.CopyTo(output);
+            }
+            using(SHA256 sha=SHA256.Create())using(FileStream fs=File.OpenRead(script))
+            {
+                string hash=BitConverter.ToString(sha.ComputeHash(fs)).Replace("-","").ToLowerInvariant();
+                // The extracted file is hashed from disk, not from the resource stream, so what
+                // PowerShell will run is what was verified; a mismatch deletes it.
+                if(hash!=ScriptSha){File.Delete(script);throw new InvalidDataException("Integrità script riparazione non verificata.");}
+            }
+            return script;
+        }
+
+        internal static void RunManual(string actionIds, string runId)
+        {
+            if(!IsAdmin())throw new InvalidOperationException("Riparazione locale richiede amministratore Windows.");
+            // The id must look like yyyyMMdd-HHmmss, since it becomes part of the log file name.
+            if(!Regex.IsMatch(runId,@"^\d{8}-\d{6}$"))throw new ArgumentException("RunId non valido.");
+            string[] actions=actionIds.Split(',');
+            string report=RunRepairs(actions,false,runId);
+            string logFile=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"RenveRio-Assistenza-Logs","Intervento-"+runId+".log");
+            // A manual run counts as failed when no log file was produced, even if the script
+            // returned normally.
+            if(!File.Exists(logFile))throw new IOException("Registro intervento non prodotto: "+report);
+        }
+
+        internal static string RunRepairs(string[] actions,bool requireUnattendedConsent=true,string runId=null)
+        {
+            // Manual runs pass false here because an administrator is present at the machine;
+            // relay-driven runs must have unattended consent.
+            if(requireUnattendedConsent&&(!Program.LoadState().Enabled||!Program.LoadState().MaintenanceGranted))throw new InvalidOperationException("Cliente non ha autorizzato la manutenzione incustodita.");
+            string[] safe=AiRepairAgent.FilterPlan(actions.Cast<object>().ToArray());
+            // The filter must accept every requested id; a plan that is empty or loses even one
+            // action is rejected rather than run partially.
+            if(safe.Length==0||safe.Length!=actions.Length)throw new InvalidOperationException("Azioni non riconosciute.");
+            string id=runId??DateTime.UtcNow.ToString("yyyyMMdd-HHmmss");
+            string script=ExtractRepairScript();
+            string ps=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"WindowsPowerShell","v1.0","powershell.exe");
+            // ExecutionPolicy Bypass is needed to run the unsigned extracted script; its integrity
+            // is instead checked by the hash above.
+            var info=new ProcessStartInfo(ps,"-NoProfile -NonInteractive -ExecutionPolicy Bypass -File "+Program.Quote(script)+" -ActionIds "+Program.Quote(String.Join(",",safe))+" -RunId "+Program.Quote(id)){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};
+            bool cancelled=false,timedOut=false;
+            using(Process p=Process.Start(info))
+            {
+                // Both streams are drained asynchronously so a full output buffer cannot block the
+                // script while this thread waits on exit.
+                var output=p.StandardOutput.ReadToEndAsync();var error=p.StandardError.ReadToEndAsync();
+                // The hard limit is 65 minutes from launch; after that the script is killed and
+                // the run is reported as a timeout.
+                DateTime timeUtc=DateTime.UtcNow.AddMinutes(65);
+                // Consent is reread about every 1.2 seconds while the script runs, so revocation
+                // kills the repair within roughly that interval.
+                while(!p.WaitForExit(1200))
+                {
+                    if(DateTime.UtcNow>timeUtc){timedOut=true;try{p.Kill();break;}catch{break;}}
+                    var current=Program.LoadState();
+                    if(!current.Enabled||!current.MaintenanceGranted){cancelled=true;try{p.Kill();break;}catch{break;}}
+                }
+                // After Kill the process may need a moment to exit; if it has not exited after 5
+                // seconds the code is reported as -1.
+                p.WaitForExit(5000);
+                int code=p.HasExited?p.ExitCode:-1;
+                Task.WaitAll(new[]{output,error},5000);
+                string logFile=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"RenveRio-Assistenza-Logs","Intervento-"+id+".log");
+                string localLog=File.Exists(logFile)?File.ReadAllText(logFile):"Registro non prodotto.";
+                // Only the last 26000 characters of the log are kept, since the end of the run is
+                // the most relevant part.
+                if(localLog.Length>26000)localLog=localLog.Substring(localLog.Length-26000);
+                // Revocation and timeout are checked before the exit code, because a killed
+                // process has a nonzero code that would otherwise hide the cause.
+                if(cancelled)throw new OperationCanceledException("Autorizzazione cliente revocata: intervento interrotto. Controllare il registro: "+logFile);
+                if(timedOut)throw new System.TimeoutException("Riparazione interrotta per timeout, verificare il registro: "+logFile);
+                if(code!=0)throw new InvalidOperationException("Riparazione conclusa con errori (codice "+code+"). Registro: "+logFile+"\r\n"+localLog);
+                return "PC: "+Environment.MachineName+"; ID: "+id+"; codice "+code+"; revocato="+cancelled+"; timeout="+timedOut+"\r\n"+localLog;
+            }
+        }
+        internal static int RunWorker()
+        {
+            using(Mutex mutex=new Mutex(false,"Global\\RalvaFenAgentWorker"))
+            {
+                bool locked=false;
+                // An abandoned mutex means a previous worker died while holding it; ownership
+                // passes to this thread, so that case counts as acquired.
+                try{locked=mutex.WaitOne(0);}catch(AbandonedMutexException){locked=true;}
+                // Exit code 2 means another worker already holds the machine-wide lock; the task's
+                // IgnoreNew policy and this check both keep a single poller running.
+                if(!locked)return 2;
+                try
+                {
+                while(true)
+            {
+                var state=Program.LoadState();
+                if(!state.Enabled||!state.MaintenanceGranted)return 0;
+                // An empty ExpiresUtc means no expiry; otherwise the worker stops as soon as the
+                // current UTC time reaches the stored limit.
+                if(state.ExpiresUtc!="" && DateTime.UtcNow>=DateTime.Parse(state.ExpiresUtc).ToUniversalTime())return 0;
+                // Exit code 1 means enrollment is missing, while 0 means consent ended normally.
+                var config=Load();if(config==null)return 1;
+                try
+                {
+                    ValidateRelay(config.Relay);
+                    var poll=new Dictionary<string,object>{{"session",config.Session},{"token",config.Token}};
+                    string raw=Post(config.Relay,"/poll",poll);
+                    var ser=Program.Json.Deserialize<Dictionary<string,object>>(raw);
+                    bool requested=Convert.ToBoolean(ser["requested"]);
+                    if(requested)
+                    {
+                        string requestId=Convert.ToString(ser["requestId"]);
+                        string kind=Convert.ToString(ser["kind"]);
+                        var last=ReadReceipt();
+                        // A request id that matches the stored receipt is never run again; only
+                        // the earlier report is resent, or a notice asking for manual log review
+                        // if the earlier run never reached completion.
+                        if(last!=null && last.RequestId==requestId)
+                        {
+                            // Mai ripetere riparazioni: restituisce esito/stato dell'esecuzione precedente.
+                            string lastReport=last.Completed?last.Report:"Esecuzione precedente interrotta: controllo manuale dei log necessario; nessuna ripetizione automatica.";
+                            if(Program.LoadState().Enabled && Program.LoadState().MaintenanceGranted)
+                                Post(config.Relay,"/report",new Dictionary<string,object>{{"session",config.Session},{"token",config.Token},{"requestId",requestId},{"report",lastReport}});
+                            Thread.Sleep(3500);
+                            continue;
+                        }
+                        // The receipt is written as not completed before any work starts, so if
+                        // the process dies mid-repair the next poll finds this id and refuses to
+                        // repeat it.
+                        WriteReceipt(new Receipt{RequestId=requestId,Report="In esecuzione",Completed=false});
+                        string report="";
+                        try
+                        {
+                            if(!Program.LoadState().Enabled||!Program.LoadState().MaintenanceGranted)throw new InvalidOperationException("Autorizzazione revocata.");
+                            if(kind=="repair")
+                            {
+                                var rawActions=ser["actions"];
+                                string[] actions=AiRepairAgent.FilterPlan(rawActions);
+                                if(actions.Length==0)throw new InvalidOperationException("Piano interventi non valido.");
+                                report=RunRepairs(actions)+"\r\nVERIFICA DOPO:\r\n"+SupportForm.RunAgentDiagnostics("pc");
+                            }
+                            else if(kind=="diagnostic")
+                            {
+                                string profile=Convert.ToString(ser["profile"]);
+                                if(!new[]{"pc","printer","server"}.Contains(profile))throw new InvalidOperationException("Profilo non consentito.");
+                                report=SupportForm.RunAgentDiagnostics(profile);
+                            }
+                            else throw new InvalidOperationException("Tipo di intervento sconosciuto.");
+                        }
+                        catch(Exception ex){report="Intervento non completato: "+ex.Message;}
+                        // Reports over 44000 characters are cut and marked, for example a
+                        // 50000-character report keeps its first 44000.
+                        if(report.Length>44000)report=report.Substring(0,44000)+" [troncato]";
+                        // Marking the receipt completed before posting means a failed report
+                        // upload is retried with the stored text on the next poll, not by
+                        // rerunning the repair.
+                        WriteReceipt(new Receipt{RequestId=requestId,Report=report,Completed=true});
+                        var done=new Dictionary<string,object>{{"session",config.Session},{"token",config.Token},{"requestId",requestId},{"report",report}};
+                        // Results are posted only while consent still holds, so nothing is sent
+                        // after the customer revokes permission during a run.
+                        if(Program.LoadState().Enabled && Program.LoadState().MaintenanceGranted)
+                            Post(config.Relay,"/report",done);
+                    }
+                }
+                catch(WebException){}
+                catch(Exception){}
+                Thread.Sleep(3500);
+            }
+                }
+                finally { mutex.ReleaseMutex(); }
+            }
+        }
+    }
+
+}
