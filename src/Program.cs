@@ -17,6 +17,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using System.Drawing;
 using System.ServiceProcess;
 using Microsoft.Win32;
 
@@ -25,7 +26,7 @@ namespace RalvaFen
     static class UnattendedAgent
     {
         const string TaskName = "RenveRio Assistenza - manutenzione autorizzata";
-        const string ScriptSha = "52d06b9d86a21331b9f9fd7e597d476b898bd8774f4d0702d3c172ea9a3932a1";
+        const string ScriptSha = "7a1030f63c53f6fd7a032ce3783973142f29aab18e7e7bf2c845b45c553da200";
         static string Post(string uri, string path, Dictionary<string, object> data)
         {
             using(WebClient client=new WebClient())
@@ -346,4 +347,135 @@ namespace RalvaFen
         }
     }
 
+    static class Program
+    {
+        // The RenveRio rendezvous/relay server the bundled engine is pointed at, and its public key.
+        const string ServerHost = "rs.renverio.example"; const string ServerKey = "Qm8xT0c2dTFmY3ZLb1pTd0pYbmVSaTVlcEFtNzNEcWg=";
+        internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+        internal sealed class AccessState { public bool Enabled; public bool MaintenanceGranted; public string ExpiresUtc = ""; public string DeviceId = ""; }
+        internal static string DataDir { get { string d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RenveRio", "Assistenza"); Directory.CreateDirectory(d); return d; } }
+        internal static string AppPath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "RenveRio", "Assistenza", "RenveRio-Assistenza.exe"); } }
+        static string StateFile { get { return Path.Combine(DataDir, "stato-accesso.json"); } }
+        static string PasswordFile { get { return Path.Combine(DataDir, "accesso.bin"); } }
+        // The engine ships beside the program, like the data-recovery engine.
+        static string EnginePath { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RustDesk", "rustdesk.exe"); } }
+
+        [STAThread]
+        static int Main(string[] args)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            if (args.Length == 0) { Application.Run(new ClientLightForm()); return 0; }
+            try
+            {
+                switch (args[0])
+                {
+                    case "--enable-grant": Enable(0, args.Contains("--maintenance")); return 0;
+                    case "--revoke": Revoke(); return 0;
+                    case "--install-agent": UnattendedAgent.InstallFromFile(args[1]); return 0;
+                    case "--agent-worker": return UnattendedAgent.RunWorker();
+                    case "--repair-local": UnattendedAgent.RunManual(args[1], args[2]); return 0;
+                    case "--renverio-apply-update": return RenveRioUpdates.ApplyUpdate(args);
+                    case "--self-test":
+                        RenveRioUpdates.SelfTest();
+                        using (var f = new ClientLightForm()) if (!f.ConsentGateReadyForSelfTest || !f.AdminResetRemovedForSelfTest) throw new Exception("Finestra cliente non conforme.");
+                        return 0;
+                }
+                throw new ArgumentException("Argomento sconosciuto: " + args[0]);
+            }
+            catch (Exception ex) { LogActivation("ERRORE " + args[0] + ": " + ex.Message); return 1; }
+        }
+
+        internal static AccessState LoadState()
+        {
+            if (!File.Exists(StateFile)) return new AccessState();
+            return Json.Deserialize<AccessState>(File.ReadAllText(StateFile));
+        }
+
+        /// <summary>
+        /// Hours 0 means until revoked; otherwise the expiry is saved as a round-trip UTC time.
+        /// </summary>
+        internal static void Enable(int hours, bool maintenance)
+        {
+            LogActivation("Attivazione: configurazione motore per " + ServerHost);
+            ConfigureOperator();
+            string password = NewPassword();
+            Engine("--password " + Quote(password)); LogActivation("Attivazione: nuova password impostata");
+            Engine("--option approve-mode password");
+            Engine("--install-service"); LogActivation("Attivazione: avvio automatico del motore abilitato");
+            string id = Engine("--get-id").Trim(); LogActivation("Attivazione: ID " + id);
+            File.WriteAllBytes(PasswordFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.LocalMachine));
+            var state = new AccessState { Enabled = true, MaintenanceGranted = maintenance, DeviceId = id, ExpiresUtc = hours > 0 ? DateTime.UtcNow.AddHours(hours).ToString("o") : "" };
+            File.WriteAllText(StateFile, Json.Serialize(state));
+            LogActivation("Attivazione completata" + (maintenance ? " con manutenzione incustodita" : "") + (hours > 0 ? ", scade " + state.ExpiresUtc : ", fino alla revoca"));
+        }
+
+        /// <summary>
+        /// The state is cleared even when the engine cannot be reached, so the grant never outlives
+        /// a revocation; the engine's error is rethrown afterwards.
+        /// </summary>
+        internal static void Revoke()
+        {
+            LogActivation("Revoca richiesta");
+            Exception failure = null;
+            try { Engine("--uninstall-service"); Engine("--password " + Quote(NewPassword())); } catch (Exception ex) { failure = ex; }
+            UnattendedAgent.StopTask();
+            if (File.Exists(StateFile)) File.Delete(StateFile);
+            if (File.Exists(PasswordFile)) File.Delete(PasswordFile);
+            LogActivation(failure == null ? "Revoca completata" : "Revoca: motore non raggiungibile: " + failure.Message);
+            if (failure != null) throw failure;
+        }
+
+        internal static string ReadPassword()
+        {
+            if (!File.Exists(PasswordFile)) return "";
+            return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(PasswordFile), null, DataProtectionScope.LocalMachine));
+        }
+
+        internal static void LogActivation(string line)
+        {
+            try { File.AppendAllText(Path.Combine(DataDir, "attivazione.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " | " + line + Environment.NewLine); } catch { }
+        }
+
+        internal static string Quote(string value) { return "\"" + value.Replace("\"", "\\\"") + "\""; }
+
+        internal static Icon MakeIcon() { return (Icon)SystemIcons.Application.Clone(); }
+
+        /// <summary>
+        /// Points the engine at the RenveRio server without enabling incoming access; remove takes
+        /// the RenveRio server settings off again.
+        /// </summary>
+        internal static void ConfigureOperator(bool remove = false)
+        {
+            Engine("--option custom-rendezvous-server " + Quote(remove ? "" : ServerHost));
+            Engine("--option relay-server " + Quote(remove ? "" : ServerHost));
+            Engine("--option key " + Quote(remove ? "" : ServerKey));
+        }
+
+        internal static Process StartInteractiveEngine(string args)
+        {
+            if (!File.Exists(EnginePath)) throw new FileNotFoundException("Motore RustDesk non trovato: " + EnginePath);
+            return Process.Start(new ProcessStartInfo(EnginePath, args) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(EnginePath) });
+        }
+
+        static string Engine(string args)
+        {
+            if (!File.Exists(EnginePath)) throw new FileNotFoundException("Motore RustDesk non trovato: " + EnginePath);
+            using (Process p = Process.Start(new ProcessStartInfo(EnginePath, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                var output = p.StandardOutput.ReadToEndAsync(); string error = p.StandardError.ReadToEnd();
+                if (!p.WaitForExit(30000)) { try { p.Kill(); } catch { } throw new System.TimeoutException("Motore RustDesk non risponde: " + args.Split(' ')[0]); }
+                if (p.ExitCode != 0) throw new InvalidOperationException("Motore RustDesk, " + args.Split(' ')[0] + " non riuscito: " + error);
+                return output.Result;
+            }
+        }
+
+        static string NewPassword()
+        {
+            const string chars = "abcdefghijkmnpqrstuvwxyzABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+            byte[] bytes = new byte[10];
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes);
+            return new string(bytes.Select(b => chars[b % chars.Length]).ToArray());
+        }
+    }
 }

@@ -59,7 +59,7 @@ namespace RalvaFen {
                 return checks.CheckedIndices.Cast<int>().Select(i => actions[i]).ToArray();
             }
         }
-        public static Dictionary<string, object> Analyze(string report, string aiUrl, string sessionToken) {
+        public static Dictionary<string, object> Analyze(string report, string goal, string aiUrl, string sessionToken) {
             // Plain HTTP is accepted only for a loopback host; credentials in the URL and
             // fragments are rejected before the token is sent.
             Uri uri; if (!Uri.TryCreate(aiUrl, UriKind.Absolute, out uri) || !string.IsNullOrEmpty(uri.UserInfo) || !string.IsNullOrEmpty(uri.Fragment) || (uri.Scheme != Uri.UriSchemeHttps && (uri.Scheme != Uri.UriSchemeHttp || (uri.Host != "127.0.0.1" && uri.Host != "localhost")))) throw new InvalidOperationException("AI: HTTPS obbligatorio fuori da localhost.");
@@ -67,7 +67,7 @@ namespace RalvaFen {
             var request = (HttpWebRequest)WebRequest.Create(uri); request.Method = "POST"; request.ContentType = "application/json; charset=utf-8"; request.Accept = "application/json"; request.Headers["X-RenveRio-Token"] = sessionToken; request.Timeout = 90000; request.ReadWriteTimeout = 90000;
             // The size limit is checked on the UTF-8 encoded JSON body, not on the report's
             // character count.
-            var body = Encoding.UTF8.GetBytes(Program.Json.Serialize(new Dictionary<string, object> { { "report", report } })); if (body.Length > 150000) throw new InvalidOperationException("Rapporto oltre il limite di 150 KB.");
+            var body = Encoding.UTF8.GetBytes(Program.Json.Serialize(new Dictionary<string, object> { { "report", report }, { "goal", goal } })); if (body.Length > 150000) throw new InvalidOperationException("Rapporto oltre il limite di 150 KB.");
             using (var stream = request.GetRequestStream()) stream.Write(body, 0, body.Length);
             using (var response = (HttpWebResponse)request.GetResponse()) using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) {
                 // Only the presence of "analysis" is checked; other keys pass through unchanged to
@@ -95,6 +95,7 @@ namespace RalvaFen {
                 return Convert.ToBoolean(result["accepted"]) ? "Richiesta inviata al PC cliente. Leggere il rapporto dopo l'esecuzione (permesso cliente già concesso oppure conferma locale) nella scheda Diagnostica remota." : "Richiesta non accettata.";
             }
         }
+        public static string ExecuteUnattended(string[] plan) { return UnattendedAgent.RunRepairs(plan); }
         public static async Task<string> ExecuteWithConsent(Form owner, string[] plan, bool selectedRemoteReport) {
             // Yields first so the caller gets control back before the message box and modal
             // progress dialog open.
