@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace RalvaFen {
 public sealed partial class SupportForm:Form{
  async void StartupUpdateCheck(object sender,EventArgs e){
-  await RenveRioUpdates.CheckAsync(this,false);
+  await RenveRioUpdates.CheckAsync(this,true);
  }
  async void Run(object sender,EventArgs e){
   var b=sender as Button;
@@ -32,8 +32,8 @@ public sealed partial class SupportForm:Form{
   finally { SetBusy(false); }
  }
  async Task RevokeAccess() { SetBusy(true); status.Text="Revoca in corso…"; try { await Task.Run(()=>Program.Revoke()); RefreshState(); } catch(Exception ex){status.Text="Revoca da verificare"; MessageBox.Show(ex.Message,Text,MessageBoxButtons.OK,MessageBoxIcon.Error);} finally {SetBusy(false);} }
- async void CheckUpdates(object sender,EventArgs e) { await RenveRioUpdates.CheckAsync(this,true);}
- async void ForceUpdate(object sender,EventArgs e) { await RenveRioUpdates.CheckAsync(this,true);}
+ async void CheckUpdates(object sender,EventArgs e) { await RenveRioUpdates.CheckAsync(this,false);}
+ async void ForceUpdate(object sender,EventArgs e) { await RenveRioUpdates.CheckAsync(this,false);}
  void OpenPicker(string profile) { RemoteAction("/request",profile); }
 
  /// <summary>

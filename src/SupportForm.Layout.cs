@@ -86,7 +86,7 @@ public sealed partial class SupportForm : Form {
   diagOutput=Output(diagFlow,"Diagnostica locale: premi 'Diagnosi su questo PC'.");
 
   recoveryPanel=Flow(recoveryPage);
-  recoveryStatus=Note("Seleziona supporti e tecniche, poi avvia il motore locale.");
+  recoveryStatus=Note("Seleziona supporti e tecniche, poi avvia il motore locale."); recoveryScanStart=MakeLightButton("Avvia motore di recupero");
 
   var opFlow=Flow(operatorPage);
   var runOperator=Add(opFlow,"Configura postazione operatore"); runOperator.Click+=Run;
@@ -137,7 +137,8 @@ public sealed partial class SupportForm : Form {
   detachRemote.Click+=delegate{remoteHost.RaiseDetached();};
   agentLink=new q(this); FormClosed+=agentLink.OnFormClosed;
   InstallTecnoNavigation(); InstallCentralDashboard(); InstallEvents(); InstallRemoteAiTab(); InstallCtrlDetach(); InstallTransferModeUi();
-  recoveryScanStart=Add(recoveryPanel,"Avvia motore di recupero"); recoveryScanStart.Click+=StartPhotorec; recoveryPanel.Controls.Add(recoveryStatus);
+  // The start button and status come after the check boxes that InstallEvents adds.
+  recoveryPanel.Controls.Add(recoveryScanStart); recoveryPanel.Controls.Add(recoveryStatus);
   NeonSkin.Client(this);
   ShowHistory(); RefreshState(); RefreshLinkedSession();
   Shown+=delegate{checkTimer.Start();};
