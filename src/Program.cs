@@ -227,13 +227,13 @@ namespace RalvaFen
                 // The hard limit is 65 minutes from launch; after that the script is killed and
                 // the run is reported as a timeout.
                 DateTime timeUtc=DateTime.UtcNow.AddMinutes(65);
-                // Consent is reread about every 1.2 seconds while the script runs, so revocation
-                // kills the repair within roughly that interval.
+                // For relay-driven runs, consent is reread about every 1.2 seconds while the script
+                // runs, so revocation kills the repair within roughly that interval.
                 while(!p.WaitForExit(1200))
                 {
                     if(DateTime.UtcNow>timeUtc){timedOut=true;try{p.Kill();break;}catch{break;}}
                     var current=Program.LoadState();
-                    if(!current.Enabled||!current.MaintenanceGranted){cancelled=true;try{p.Kill();break;}catch{break;}}
+                    if(requireUnattendedConsent&&(!current.Enabled||!current.MaintenanceGranted)){cancelled=true;try{p.Kill();break;}catch{break;}}
                 }
                 // After Kill the process may need a moment to exit; if it has not exited after 5
                 // seconds the code is reported as -1.

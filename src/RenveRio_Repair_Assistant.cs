@@ -21,10 +21,10 @@ namespace RalvaFen {
             { "CHKDSK_SCAN", "Scansione online del volume Windows" }
         };
         public static string[] FilterPlan(object serverValue) {
-            var values = serverValue as object[]; if (values == null) return new string[0];
+            var values = serverValue as object[] ?? (serverValue as System.Collections.ArrayList)?.ToArray(); if (values == null) return new string[0];
             // Only ids present in Known survive, duplicates are dropped ignoring case, and at most
             // five are kept; e.g. ["dns_flush","DNS_FLUSH","X"] gives ["dns_flush"]. Anything
-            // other than an object[] yields an empty plan.
+            // other than a JSON array (object[], or ArrayList under Mono) yields an empty plan.
             return values.Select(x => Convert.ToString(x)).Where(x => Known.ContainsKey(x)).Distinct(StringComparer.OrdinalIgnoreCase).Take(5).ToArray();
         }
         /// <summary>

@@ -145,7 +145,12 @@ public sealed partial class SupportForm : Form {
  }
 
  TecnoPage Page(string title){ var p=new TecnoPage(title); tabs.TabPages.Add(p); return p; }
- static FlowLayoutPanel Flow(Control page){ var f=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true}; page.Controls.Add(f); return f; }
+ // Buttons line up in rows; every other control starts a line of its own.
+ static FlowLayoutPanel Flow(Control page){
+  var f=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoScroll=true}; page.Controls.Add(f);
+  f.ControlAdded+=(s,e)=>{ if(e.Control is Button)return; int i=f.Controls.GetChildIndex(e.Control); if(i>0)f.SetFlowBreak(f.Controls[i-1],true); f.SetFlowBreak(e.Control,true); };
+  return f;
+ }
  static Label Note(string text){ return new Label{Text=text,Width=760,AutoSize=false,Height=text.Length>90?64:26}; }
  Button Add(Control parent,string text){ var b=MakeLightButton(text); parent.Controls.Add(b); return b; }
  static TextBox Output(Control parent,string text){ var t=new TextBox{Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Both,WordWrap=false,Width=940,Height=300,Font=new Font("Consolas",9.5F),Text=text}; parent.Controls.Add(t); return t; }
