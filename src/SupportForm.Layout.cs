@@ -78,8 +78,10 @@ public sealed partial class SupportForm : Form {
   activate=MakeLightButton("Autorizza accesso"); revoke=MakeLightButton("Revoca accesso");
   target=new TextBox{Width=200}; connect=MakeLightButton("Connetti all'ID"); serverList=new ListBox{Width=380,Height=120}; serverConnect=MakeLightButton("Connetti all'ID scelto");
   foreach(Control c in new Control[]{status,Note("ID di questo PC:"),id,consent,duration,activate,revoke,Note("ID remoto:"),target,connect,Note("ID recenti (doppio clic per connettere):"),serverList,serverConnect})grant.Controls.Add(c);
-  start=new NeonButton{Text="AVVIA ASSISTENZA REMOTA"}; password=new TextBox{Left=510,ReadOnly=true,UseSystemPasswordChar=true}; spoken=new Label{Height=60,Visible=false};
-  remotePage.Controls.Add(start); remotePage.Controls.Add(password); remotePage.Controls.Add(spoken);
+  start=new NeonButton{Text="AVVIA ASSISTENZA REMOTA"}; password=new TextBox{Left=510,ReadOnly=true,UseSystemPasswordChar=true}; spoken=new Label{Height=90,Visible=false};
+  // A fixed-size box, so the right-anchored block keeps the places InstallTransferModeUi gives it.
+  var connectBox=new Panel{Left=400,Top=0,Size=new Size(730,420)}; remotePage.Controls.Add(connectBox);
+  connectBox.Controls.Add(start); connectBox.Controls.Add(password); connectBox.Controls.Add(spoken);
 
   var diagFlow=Flow(diagnosticPage);
   diag=Add(diagFlow,"Diagnosi su questo PC"); portableDiag=Add(diagFlow,"Diagnosi portatile (PowerShell)"); copyResult=Add(diagFlow,"Copia risultato"); saveDiag=Add(diagFlow,"Salva .txt"); troubleshoot=Add(diagFlow,"Triage locale"); copyReport=Add(diagFlow,"Copia prompt AI");
@@ -153,7 +155,7 @@ public sealed partial class SupportForm : Form {
  }
  static Label Note(string text){ return new Label{Text=text,Width=760,AutoSize=false,Height=text.Length>90?64:26}; }
  Button Add(Control parent,string text){ var b=MakeLightButton(text); parent.Controls.Add(b); return b; }
- static TextBox Output(Control parent,string text){ var t=new TextBox{Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Both,WordWrap=false,Width=940,Height=300,Font=new Font("Consolas",9.5F),Text=text}; parent.Controls.Add(t); return t; }
+ static TextBox Output(Control parent,string text){ var t=new TextBox{Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Both,WordWrap=true,Width=940,Height=300,Font=new Font("Consolas",9.5F),Text=text}; parent.Controls.Add(t); return t; }
  Button MakeTileButton(string label){ return new NeonButton{Text=label,Dock=DockStyle.Fill,Margin=new Padding(6),Font=new Font("Segoe UI",11F,FontStyle.Bold)}; }
  Button MakeLightButton(string label){ return new Button{Text=label,AutoSize=true,MinimumSize=new Size(150,34),Dock=DockStyle.None,Margin=new Padding(4),BackColor=Color.FromArgb(36,52,80),ForeColor=Color.White,FlatStyle=FlatStyle.Flat}; }
 

@@ -163,6 +163,7 @@ namespace RalvaFen
                 password.UseSystemPasswordChar = !show.Checked;
                 spoken.Visible = show.Checked;
             };
+            password.Parent.Controls.Add(show);
             gitRemoteSend.Visible = fileDrop.Visible = false;
             nav.Visible = false;
         }
