@@ -93,7 +93,7 @@ namespace RalvaFen.Tests
 
         [Theory]
         [InlineData("https://relay.renverio.example")]
-        [InlineData("https://10.0.0.5:9443/relay")]
+        [InlineData("https://relay.renverio.example:9443/relay")]
         [InlineData("http://127.0.0.1:8790")]
         [InlineData("http://localhost:8790/")]
         public void RelayAddressAccepted(string relay)
