@@ -357,8 +357,8 @@ namespace RalvaFen
         internal static string AppPath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "RenveRio", "Assistenza", "RenveRio-Assistenza.exe"); } }
         static string StateFile { get { return Path.Combine(DataDir, "stato-accesso.json"); } }
         static string PasswordFile { get { return Path.Combine(DataDir, "accesso.bin"); } }
-        // The engine ships beside the program, like the data-recovery engine.
-        static string EnginePath { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RustDesk", "rustdesk.exe"); } }
+        // The engine ships beside the program, like the data-recovery engine; every start needs it there.
+        static string EnginePath { get { string p = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RustDesk", "rustdesk.exe"); if (!File.Exists(p)) throw new FileNotFoundException("Motore RustDesk non trovato: " + p); return p; } }
 
         [STAThread]
         static int Main(string[] args)
@@ -454,13 +454,12 @@ namespace RalvaFen
 
         internal static Process StartInteractiveEngine(string args)
         {
-            if (!File.Exists(EnginePath)) throw new FileNotFoundException("Motore RustDesk non trovato: " + EnginePath);
-            return Process.Start(new ProcessStartInfo(EnginePath, args) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(EnginePath) });
+            string engine = EnginePath;
+            return Process.Start(new ProcessStartInfo(engine, args) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(engine) });
         }
 
         static string Engine(string args)
         {
-            if (!File.Exists(EnginePath)) throw new FileNotFoundException("Motore RustDesk non trovato: " + EnginePath);
             using (Process p = Process.Start(new ProcessStartInfo(EnginePath, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true }))
             {
                 var output = p.StandardOutput.ReadToEndAsync(); string error = p.StandardError.ReadToEnd();

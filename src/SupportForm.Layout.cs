@@ -142,7 +142,7 @@ public sealed partial class SupportForm : Form {
   // The start button and status come after the check boxes that InstallEvents adds.
   recoveryPanel.Controls.Add(recoveryScanStart); recoveryPanel.Controls.Add(recoveryStatus);
   NeonSkin.Client(this);
-  ShowHistory(); RefreshState(); RefreshLinkedSession();
+  ShowHistory(ReadHistory()); RefreshState(); RefreshLinkedSession();
   Shown+=delegate{checkTimer.Start();};
  }
 
@@ -176,15 +176,13 @@ public sealed partial class SupportForm : Form {
  }
 
  static string HistoryFile { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"RenveRio","Assistenza","id-recenti.txt"); } }
+ static string[] ReadHistory(){ return File.Exists(HistoryFile)?File.ReadAllLines(HistoryFile).Where(x=>x.Trim()!="").ToArray():new string[0]; }
  void SaveHistory(string remoteId){
-  var ids=File.Exists(HistoryFile)?File.ReadAllLines(HistoryFile).Where(x=>x!=remoteId&&x.Trim()!="").ToList():new List<string>();
-  ids.Insert(0,remoteId); Directory.CreateDirectory(Path.GetDirectoryName(HistoryFile)); File.WriteAllLines(HistoryFile,ids.Take(20));
-  ShowHistory();
+  string[] ids=new[]{remoteId}.Concat(ReadHistory().Where(x=>x!=remoteId)).Take(20).ToArray();
+  Directory.CreateDirectory(Path.GetDirectoryName(HistoryFile)); File.WriteAllLines(HistoryFile,ids);
+  ShowHistory(ids);
  }
- void ShowHistory(){
-  string[] ids=File.Exists(HistoryFile)?File.ReadAllLines(HistoryFile).Where(x=>x.Trim()!="").ToArray():new string[0];
-  foreach(ListBox l in new[]{recentList,serverList}){ l.Items.Clear(); l.Items.AddRange(ids); }
- }
+ void ShowHistory(string[] ids){ foreach(ListBox l in new[]{recentList,serverList}){ l.Items.Clear(); l.Items.AddRange(ids); } }
  void RefreshLinkedSession(){
   linkedSession.Text=diagnosticSession.Ready?"Diagnostica abbinata: sessione "+diagnosticSession.Session+(string.IsNullOrEmpty(diagnosticSession.RemoteId)?"":" per l'ID "+diagnosticSession.RemoteId):"Diagnostica relay non abbinata.";
  }
