@@ -108,7 +108,10 @@ namespace RalvaFen
                 catch (Exception ex)
                 {
                     agentStatus.Text = "Impossibile creare sessione: " + ex.Message;
-                    agentPair.Enabled = true;
+                    // A session paired before the failure stays revocable through Stop, which
+                    // enables Pair again.
+                    agentStop.Enabled = agentSession != null;
+                    agentPair.Enabled = !agentStop.Enabled;
                 }
             }
 

@@ -121,9 +121,10 @@ namespace RalvaFen
             }
             catch (Exception ex)
             {
-                // On any error the timer is not restarted by this tick, so polling stays stopped
-                // after a failure that happened once a request was received.
+                // A failure after a request arrived has stopped the timer: polling goes on while
+                // the agent still runs.
                 agentStatus.Text = "Errore agente: " + ex.Message;
+                if (agentRunning) agentTimer.Start();
             }
             finally
             {

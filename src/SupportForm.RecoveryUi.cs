@@ -112,7 +112,9 @@ namespace RalvaFen
                     nav.Visible = true;
                     actionGrid.Visible = true;
                     quickGrid.Visible = true;
-                    Control footer = layout.GetControlFromPosition(0, 3);
+                    // GetControlFromPosition skips hidden controls, so the hidden footer is found
+                    // by the cell it was placed in.
+                    Control footer = layout.Controls.Cast<Control>().FirstOrDefault(c => layout.GetCellPosition(c) == new TableLayoutPanelCellPosition(0, 3));
                     if (footer != null) footer.Visible = true;
                     WindowState = tnSavedState;
                     // Saved bounds are reapplied only to a normal window, because a maximized one

@@ -75,6 +75,17 @@ namespace RalvaFen.Tests
         }
 
         [Fact]
+        public void LeavingFullScreenShowsTheFooterAgain() => Ui.Run(f =>
+        {
+            f.Show(); Priv.Get<Control>(f, "remoteHost").Visible = true;
+            var footer = Priv.Get<Label>(f, "preview");
+            Priv.Call(f, "ToggleFullscreen");
+            Assert.False(footer.Visible);
+            Priv.Call(f, "ToggleFullscreen");
+            Assert.True(footer.Visible);
+        });
+
+        [Fact]
         public void StagedFilesSkipCaseInsensitiveDuplicatesAndMissingPaths() => Ui.Run(f =>
         {
             string dir = Path.Combine(Env.Temp, "staged"); Directory.CreateDirectory(dir);

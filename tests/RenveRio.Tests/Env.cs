@@ -85,6 +85,7 @@ namespace RalvaFen.Tests
     {
         const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
         public static T Get<T>(object o, string name) { var t = o as Type ?? o.GetType(); return (T)t.GetField(name, All).GetValue(o is Type ? null : o); }
+        public static void Set(object o, string name, object value) { o.GetType().GetField(name, All).SetValue(o, value); }
         public static object Call(object o, string name, params object[] args)
         {
             var t = o as Type ?? o.GetType();

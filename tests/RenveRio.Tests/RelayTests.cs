@@ -36,6 +36,26 @@ namespace RalvaFen.Tests
             });
         }
 
+        [Fact]
+        public void AttendedAgentPollsAgainAfterARequestFails()
+        {
+            // The request lacks its profile, so the tick fails after it has stopped the timer.
+            var relay = new StubServer((path, body) => new { requested = true, requestId = "r-1", kind = "diagnostic" });
+            try
+            {
+                Ui.Run(f =>
+                {
+                    foreach (var field in new[] { ("agentUrl", (object)relay.Url), ("agentSession", "s-1"), ("agentToken", "t-1"), ("agentRunning", true) }) Priv.Set(f, field.Item1, field.Item2);
+                    var timer = Priv.Get<System.Windows.Forms.Timer>(f, "agentTimer");
+                    timer.Interval = 100; timer.Start();
+                    Assert.True(Ui.Pump(() => relay.Seen.Count(r => r.Path == "/poll") >= 2, 5000), Priv.Get<Label>(f, "agentStatus").Text);
+                    Assert.StartsWith("Errore agente", Priv.Get<Label>(f, "agentStatus").Text);
+                    Priv.Set(f, "agentRunning", false); timer.Stop();
+                });
+            }
+            finally { relay.Dispose(); }
+        }
+
         sealed class Via : IWebProxy
         {
             public Uri To; public ICredentials Credentials { get; set; }
