@@ -45,7 +45,7 @@ namespace RalvaFen.Tests
             {
                 Ui.Run(f =>
                 {
-                    foreach (var field in new[] { ("agentUrl", (object)relay.Url), ("agentSession", "s-1"), ("agentToken", "t-1"), ("agentRunning", true) }) Priv.Set(f, field.Item1, field.Item2);
+                    Priv.Set(f, "agentUrl", relay.Url); Priv.Set(f, "agentSession", "s-1"); Priv.Set(f, "agentToken", "t-1"); Priv.Set(f, "agentRunning", true);
                     var timer = Priv.Get<System.Windows.Forms.Timer>(f, "agentTimer");
                     timer.Interval = 100; timer.Start();
                     Assert.True(Ui.Pump(() => relay.Seen.Count(r => r.Path == "/poll") >= 2, 5000), Priv.Get<Label>(f, "agentStatus").Text);
