@@ -18,7 +18,7 @@ namespace RalvaFen
 {
     public sealed partial class SupportForm : Form
     {
-        private sealed partial class q
+        private sealed partial class AgentLink
         {
             public void OnFormClosed(object sender, FormClosedEventArgs args)
             {
@@ -29,7 +29,7 @@ namespace RalvaFen
             {
                 try
                 {
-                    string id = fv.target.Text.Replace(" ", "").Trim();
+                    string id = form.target.Text.Replace(" ", "").Trim();
                     // The ID must be at least six characters, all digits, after spaces are
                     // removed; "123 456" passes, "12345" and "12a456" do not.
                     if (id.Length < 6 || !id.All(char.IsDigit))
@@ -39,19 +39,19 @@ namespace RalvaFen
                     }
                     // A link paired for a different remote ID is dropped, so diagnostics never run
                     // against a PC other than the one being connected to.
-                    if (fv.diagnosticSession.Ready && fv.diagnosticSession.RemoteId != id)
+                    if (form.diagnosticSession.Ready && form.diagnosticSession.RemoteId != id)
                     {
-                        fv.diagnosticSession.Clear();
-                        refreshLinkedSession();
+                        form.diagnosticSession.Clear();
+                        form.RefreshLinkedSession();
                     }
                     remoteIdQuickForDiagnostic = id;
                     remoteIdQuick.Text = id;
                     Program.StartInteractiveEngine("--connect " + id);
-                    fv.SaveHistory(id);
+                    form.SaveHistory(id);
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(ex.Message, fv.Text);
+                    MessageBox.Show(ex.Message, form.Text);
                 }
             }
 
@@ -60,7 +60,7 @@ namespace RalvaFen
                 Program.ConfigureOperator();
             }
 
-            private async void Step2()
+            private async void PairAgent()
             {
                 string url = agentRelay.Text.Trim().TrimEnd('/');
                 if (!url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) && url != "http://127.0.0.1:8790" && url != "http://localhost:8790")
@@ -79,8 +79,8 @@ namespace RalvaFen
                     // The diagnostic link records remoteIdQuickForDiagnostic, which is only set by
                     // ConnectClicked; pairing before any connect links with whatever value that
                     // field holds.
-                    fv.diagnosticSession.Link(url, agentSession, Convert.ToString(r["operatorToken"]), remoteIdQuickForDiagnostic);
-                    refreshLinkedSession();
+                    form.diagnosticSession.Link(url, agentSession, Convert.ToString(r["operatorToken"]), remoteIdQuickForDiagnostic);
+                    form.RefreshLinkedSession();
                     agentDetails.Text = "SESSIONE: " + agentSession + "\r\nTOKEN TECNICO (da trasferire in modo sicuro): " + Convert.ToString(r["operatorToken"]) + "\r\n\r\nIl token cliente resta in questa istanza. Relay prototipo: la sessione non scade automaticamente, revocala al termine.\r\nUna concessione incustodita gia attiva permette diagnosi e riparazioni dopo approvazione del tecnico.";
                     // Unattended install happens only when the saved state is both enabled and
                     // maintenance-granted; otherwise the agent stays attended and polls on
@@ -120,17 +120,17 @@ namespace RalvaFen
             /// relay cannot be reached; the old values are copied first because the cancel request
             /// runs after the fields are nulled.
             /// </summary>
-            private async void Step3()
+            private async void StopAgent()
             {
                 agentTimer.Stop(); agentRunning = false;
                 string oldSession = agentSession; string oldToken = agentToken; string oldUrl = agentUrl;
                 agentSession = null; agentToken = null; agentStop.Enabled = false; agentPair.Enabled = true;
                 // The shared diagnostic link is cleared only if it belongs to the session being
                 // stopped, leaving a link paired elsewhere untouched.
-                if (fv.diagnosticSession.Ready && fv.diagnosticSession.Session == oldSession)
+                if (form.diagnosticSession.Ready && form.diagnosticSession.Session == oldSession)
                 {
-                    fv.diagnosticSession.Clear();
-                    refreshLinkedSession();
+                    form.diagnosticSession.Clear();
+                    form.RefreshLinkedSession();
                 }
                 agentStatus.Text = "Agente fermato, revoca sessione in corso...";
                 // Without a stored session or relay URL nothing was paired, so no cancel is sent.
@@ -148,24 +148,24 @@ namespace RalvaFen
                 }
             }
 
-            private async void Step4(string path, string profile)
+            private async void SendRelayRequest(string path, string profile)
             {
                 // remoteBusy drops repeat clicks while a relay request is in flight; finally
                 // always resets it.
                 if (remoteBusy) return;
-                if (!fv.diagnosticSession.Ready)
+                if (!form.diagnosticSession.Ready)
                 {
                     aiRemoteOutput.Text = "Diagnostica relay non abbinata. Il controllo RustDesk non equivale all'autenticazione del relay. Abbinare la sessione una sola volta.";
                     return;
                 }
-                string baseUrl = fv.diagnosticSession.Relay;
+                string baseUrl = form.diagnosticSession.Relay;
                 // The same HTTPS-or-local-8790 rule as pairing is checked again, because the relay
                 // comes from the stored link, not from the text box.
                 if (!baseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase) && baseUrl != "http://127.0.0.1:8790" && baseUrl != "http://localhost:8790"){MessageBox.Show("Per connessioni remote usare HTTPS. HTTP e consentito solo per test locali sulla porta 8790.");return;}
                 remoteBusy = true;aiRemoteOutput.Text="Comunicazione con il relay in corso...";
                 try
                 {
-                    Dictionary<string,object>payload=new Dictionary<string,object>{{"session",fv.diagnosticSession.Session},{"token",fv.diagnosticSession.Token},{"profile",profile}}; AdminGate.AddToken(payload,fv.diagnosticSession.Relay); string body=Program.Json.Serialize(payload);
+                    Dictionary<string,object>payload=new Dictionary<string,object>{{"session",form.diagnosticSession.Session},{"token",form.diagnosticSession.Token},{"profile",profile}}; AdminGate.AddToken(payload,form.diagnosticSession.Relay); string body=Program.Json.Serialize(payload);
                     string response=await Task.Run(()=>{ using(WebClient client=new WebClient()) { client.Encoding=Encoding.UTF8;client.Headers[HttpRequestHeader.ContentType]="application/json"; return client.UploadString(baseUrl+path,"POST",body); } });
                     // For "/result", the report is shown only when the relay returns ready as
                     // true; any other path is treated as a request submission.

@@ -25,9 +25,9 @@ public sealed partial class SupportForm : Form {
  readonly string[] techniqueNames={"Ricerca file cancellati","Recupero per firma (file carving)","Analisi partizioni perse","Lettura settori danneggiati","Ricostruzione cartelle","Foto e video","Documenti Office e PDF","Archivi e posta"};
  int centralIndex,navIndex; bool tnFullScreen; FormBorderStyle tnSavedBorder; FormWindowState tnSavedState; Rectangle tnSavedBounds; float tnRow0,tnRow1,tnRow3,tnDash0,tnDash1;
  Button tnFullButton { get { return fullscreen; } }
- // Relay state read by AgentTimer_Tick and written by q: one store for both.
+ // Relay state read by AgentTimer_Tick and written by AgentLink: one store for both.
  string remoteIdQuickForDiagnostic,agentSession,agentToken,agentUrl,selectedRemoteReport; bool agentRunning,agentPolling,remoteBusy; string[] approvedAiPlan=new string[0];
- readonly q agentLink;
+ readonly AgentLink agentLink;
 
  public SupportForm(){
   diagnosticSession=new AuthorizedDiagnosticSession();
@@ -137,7 +137,7 @@ public sealed partial class SupportForm : Form {
   activate.Click+=Main; revoke.Click+=Revoke;
   portableDiag.Click+=PortableDiag_Click; aiApply.Click+=AiApply_Click; aiRun.Click+=delegate{RunAiAnalysis();}; autopilot.Click+=delegate{RunAiAutopilot();}; remoteAuto.Click+=delegate{RunRemoteAiScan();};
   detachRemote.Click+=delegate{remoteHost.RaiseDetached();};
-  agentLink=new q(this); FormClosed+=agentLink.OnFormClosed;
+  agentLink=new AgentLink(this); FormClosed+=agentLink.OnFormClosed;
   InstallTecnoNavigation(); InstallCentralDashboard(); InstallEvents(); InstallRemoteAiTab(); InstallCtrlDetach(); InstallTransferModeUi();
   // The start button and status come after the check boxes that InstallEvents adds.
   recoveryPanel.Controls.Add(recoveryScanStart); recoveryPanel.Controls.Add(recoveryStatus);
@@ -247,18 +247,17 @@ public sealed partial class SupportForm : Form {
   return Task.Run(()=>Program.Json.Deserialize<Dictionary<string,object>>(agentPost(url,path,json)));
  }
 
- private sealed partial class q {
-  readonly SupportForm fv;
-  public q(SupportForm form){ fv=form; agentPair.Click+=delegate{Step2();}; agentStop.Click+=delegate{Step3();}; }
-  public void Request(string path,string profile){ Step4(path,profile); }
-  // q works on the console's own controls and relay state, never on copies.
-  Timer checkTimer{get{return fv.checkTimer;}} Timer agentTimer{get{return fv.agentTimer;}}
-  TextBox remoteIdQuick{get{return fv.remoteIdQuick;}} TextBox agentRelay{get{return fv.agentRelay;}} TextBox agentDetails{get{return fv.agentDetails;}} TextBox aiRemoteOutput{get{return fv.aiRemoteOutput;}}
-  Button agentPair{get{return fv.agentPair;}} Button agentStop{get{return fv.agentStop;}} Label agentStatus{get{return fv.agentStatus;}}
-  string remoteIdQuickForDiagnostic{get{return fv.remoteIdQuickForDiagnostic;}set{fv.remoteIdQuickForDiagnostic=value;}}
-  string agentSession{get{return fv.agentSession;}set{fv.agentSession=value;}} string agentToken{get{return fv.agentToken;}set{fv.agentToken=value;}} string agentUrl{get{return fv.agentUrl;}set{fv.agentUrl=value;}}
-  bool agentRunning{get{return fv.agentRunning;}set{fv.agentRunning=value;}} bool remoteBusy{get{return fv.remoteBusy;}set{fv.remoteBusy=value;}}
-  void refreshLinkedSession(){ fv.RefreshLinkedSession(); }
+ private sealed partial class AgentLink {
+  readonly SupportForm form;
+  public AgentLink(SupportForm form){ this.form=form; agentPair.Click+=delegate{PairAgent();}; agentStop.Click+=delegate{StopAgent();}; }
+  public void Request(string path,string profile){ SendRelayRequest(path,profile); }
+  // AgentLink works on the console's own controls and relay state, never on copies.
+  Timer checkTimer{get{return form.checkTimer;}} Timer agentTimer{get{return form.agentTimer;}}
+  TextBox remoteIdQuick{get{return form.remoteIdQuick;}} TextBox agentRelay{get{return form.agentRelay;}} TextBox agentDetails{get{return form.agentDetails;}} TextBox aiRemoteOutput{get{return form.aiRemoteOutput;}}
+  Button agentPair{get{return form.agentPair;}} Button agentStop{get{return form.agentStop;}} Label agentStatus{get{return form.agentStatus;}}
+  string remoteIdQuickForDiagnostic{get{return form.remoteIdQuickForDiagnostic;}set{form.remoteIdQuickForDiagnostic=value;}}
+  string agentSession{get{return form.agentSession;}set{form.agentSession=value;}} string agentToken{get{return form.agentToken;}set{form.agentToken=value;}} string agentUrl{get{return form.agentUrl;}set{form.agentUrl=value;}}
+  bool agentRunning{get{return form.agentRunning;}set{form.agentRunning=value;}} bool remoteBusy{get{return form.remoteBusy;}set{form.remoteBusy=value;}}
  }
 }
 
