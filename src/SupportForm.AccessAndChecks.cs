@@ -2,13 +2,12 @@ using System;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-#pragma warning disable CS0114,CS0109
 namespace RalvaFen {
 public sealed partial class SupportForm:Form{
  async void StartupUpdateCheck(object sender,EventArgs e){
   await RenveRioUpdates.CheckAsync(this,true);
  }
- async void Run(object sender,EventArgs e){
+ async void ConfigureOperatorStation(object sender,EventArgs e){
   var b=sender as Button;
   // Nothing changes unless the user answers Yes; the button is re-enabled in finally even on
   // failure.
@@ -18,7 +17,7 @@ public sealed partial class SupportForm:Form{
   catch(Exception ex) { MessageBox.Show(ex.Message,Text); }
   finally { SetBusy(false); b.Enabled=true; }
  }
- async void Main(object sender,EventArgs e){ await EnableAccess(); }
+ async void Authorize(object sender,EventArgs e){ await EnableAccess(); }
  async void Revoke(object sender,EventArgs e){ await RevokeAccess(); }
  async Task EnableAccess() {
   // Without the consent box ticked, the request is ignored silently.
@@ -34,7 +33,7 @@ public sealed partial class SupportForm:Form{
  async Task RevokeAccess() { SetBusy(true); status.Text="Revoca in corso…"; try { await Task.Run(()=>Program.Revoke()); RefreshState(); } catch(Exception ex){status.Text="Revoca da verificare"; MessageBox.Show(ex.Message,Text,MessageBoxButtons.OK,MessageBoxIcon.Error);} finally {SetBusy(false);} }
  async void CheckUpdates(object sender,EventArgs e) { await RenveRioUpdates.CheckAsync(this,false);}
  async void ForceUpdate(object sender,EventArgs e) { await RenveRioUpdates.CheckAsync(this,false);}
- void OpenPicker(string profile) { RemoteAction("/request",profile); }
+ void RequestDiagnosis(string profile) { RemoteAction("/request",profile); }
 
  /// <summary>
  /// Runs each command locally through cmd.exe after confirmation; the button stays disabled until

@@ -91,7 +91,7 @@ public sealed partial class SupportForm : Form {
   recoveryStatus=Note("Seleziona supporti e tecniche, poi avvia il motore locale."); recoveryScanStart=MakeLightButton("Avvia motore di recupero");
 
   var opFlow=Flow(operatorPage);
-  var runOperator=Add(opFlow,"Configura postazione operatore"); runOperator.Click+=Run;
+  var runOperator=Add(opFlow,"Configura postazione operatore"); runOperator.Click+=ConfigureOperatorStation;
   desktop=Add(opFlow,"Apri finestra RustDesk");
   opFlow.Controls.Add(Note("ID recenti:")); recentList=new ListBox{Width=400,Height=110}; opFlow.Controls.Add(recentList);
   opFlow.Controls.Add(Note("ID RustDesk del computer operatore:")); operatorIdForTransfer=new TextBox{Width=200}; opFlow.Controls.Add(operatorIdForTransfer);
@@ -114,7 +114,7 @@ public sealed partial class SupportForm : Form {
   aiUrl.TextChanged+=delegate{RemotePortalClient.Url=aiUrl.Text;}; aiToken.TextChanged+=delegate{RemotePortalClient.Token=aiToken.Text;}; RemotePortalClient.Url=aiUrl.Text; RemotePortalClient.Token="";
 
   var raFlow=Flow(remoteAiPage);
-  foreach(string p in new[]{"pc","printer","server"}){string profile=p; Add(raFlow,"Richiedi diagnosi "+profile).Click+=delegate{OpenPicker(profile);};}
+  foreach(string p in new[]{"pc","printer","server"}){string profile=p; Add(raFlow,"Richiedi diagnosi "+profile).Click+=delegate{RequestDiagnosis(profile);};}
   Add(raFlow,"Leggi rapporto").Click+=delegate{RemoteAction("/result","pc");};
   readRemoteReport=Add(raFlow,"Seleziona rapporto per l'AI"); sendRemoteReport=Add(raFlow,"Invia rapporto selezionato all'AI"); remoteAuto=Add(raFlow,"Scansione AI remota completa");
   aiRemoteOutput=Output(raFlow,"In attesa di una richiesta al PC remoto."); remoteWindowsOutput=Output(raFlow,"");
@@ -134,7 +134,7 @@ public sealed partial class SupportForm : Form {
   checkTimer=new Timer{Interval=3000}; agentTimer=new Timer{Interval=4000};
   // The startup check runs once, shortly after the console opens.
   checkTimer.Tick+=delegate{checkTimer.Stop();}; checkTimer.Tick+=StartupUpdateCheck; agentTimer.Tick+=AgentTimer_Tick;
-  activate.Click+=Main; revoke.Click+=Revoke;
+  activate.Click+=Authorize; revoke.Click+=Revoke;
   portableDiag.Click+=PortableDiag_Click; aiApply.Click+=AiApply_Click; aiRun.Click+=delegate{RunAiAnalysis();}; autopilot.Click+=delegate{RunAiAutopilot();}; remoteAuto.Click+=delegate{RunRemoteAiScan();};
   detachRemote.Click+=delegate{remoteHost.RaiseDetached();};
   agentLink=new AgentLink(this); FormClosed+=agentLink.OnFormClosed;
