@@ -78,7 +78,7 @@ namespace RalvaFen
             removeRelayQuick.Click += async delegate { await ConfigureRemote(true); };
             // The tab switches before the await, so the operator page is already visible while
             // configuration runs.
-            enterRemoteId.Click += async delegate { tabs.SelectedTab = operatorPage; await ConfigureRemote(false); };
+            configureStation.Click += async delegate { tabs.SelectedTab = operatorPage; await ConfigureRemote(false); };
             startFileTransfer.Click += delegate
             {
                 try

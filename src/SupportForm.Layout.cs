@@ -13,18 +13,17 @@ using System.Windows.Forms;
 
 namespace RalvaFen {
 public sealed partial class SupportForm : Form {
- TecnoPage dashboard,centralPage,remotePage,diagnosticPage,recoveryPage,operatorPage,reportPage,aiPage,customer,settingsPage,agentPage,remoteAiPage;
+ TecnoPage dashboard,centralPage,remotePage,diagnosticPage,recoveryPage,operatorPage,reportPage,aiPage,privacyPage,settingsPage,agentPage,remoteAiPage;
  TableLayoutPanel layout,nav,dash,quickGrid,centralButtons; FlowLayoutPanel actionGrid,recoveryPanel; NeonHeader header; TabControl tabs; Panel screen,central,centralGridHost,fileDrop;
  RemoteDesktopHost remoteHost; Label logo,preview,centralStatus,recoveryStatus,agentStatus,linkedSession;
- Button start,desktop,serverConnect,diag,copyResult,saveDiag,troubleshoot,copyReport,report,recoveryScanStart,startRemoteQuick,remoteSettingsQuick,removeRelayQuick,enterRemoteId,startFileTransfer,attachRemote,detachRemote,fullscreen,copyAiAnswer,addLocalFiles,addLocalFolder,clearStaged,remoteSendFiles,gitRemoteSend;
- Button goCentralRemote,goCentralTransfer,goCentralCall,goCentralAi,goCentralAgent,technicianQuick,customerSupport,quick1,quick2,quick3,quick4,readRemoteReport,sendRemoteReport,quickWindows,quickOptimize,quickAi,portableDiag,aiApply,aiRun,autopilot,remoteAuto,agentPair,agentStop;
+ Button start,desktop,serverConnect,diag,copyResult,saveDiag,troubleshoot,copyReport,report,recoveryScanStart,startRemoteQuick,remoteSettingsQuick,removeRelayQuick,configureStation,startFileTransfer,attachRemote,detachRemote,fullscreen,copyAiAnswer,addLocalFiles,addLocalFolder,clearStaged,remoteSendFiles,remoteSend;
+ Button goCentralRemote,goCentralTransfer,goCentralRecent,goCentralPermission,goCentralAnalysis,technicianQuick,customerSupport,quickRecovery,quickDiagnostics,quickAiScript,quickRemoteSupport,readRemoteReport,sendRemoteReport,quickWindows,quickOptimize,quickAi,portableDiag,aiApply,aiRun,autopilot,remoteAuto,agentPair,agentStop;
  TextBox diagOutput,remoteIdQuick,operatorIdForTransfer,aiRemoteOutput,aiAnswer,remoteWindowsOutput,aiUrl,aiToken,aiGoal,agentRelay,agentDetails;
  ListBox serverList,dropZone; Timer checkTimer,agentTimer;
  readonly List<string> stagedFiles=new List<string>(); readonly List<CheckBox> supports=new List<CheckBox>(),techniques=new List<CheckBox>(); readonly List<Button> centralTiles=new List<Button>();
  readonly string[] supportNames={"Disco interno del PC","Chiavetta USB / disco esterno","Scheda di memoria (SD, microSD)","NAS di rete","Server aziendale","PC remoto","Volume RAID"};
  readonly string[] techniqueNames={"Ricerca file cancellati","Recupero per firma (file carving)","Analisi partizioni perse","Lettura settori danneggiati","Ricostruzione cartelle","Foto e video","Documenti Office e PDF","Archivi e posta"};
  int centralIndex,navIndex; bool tnFullScreen; FormBorderStyle tnSavedBorder; FormWindowState tnSavedState; Rectangle tnSavedBounds; float tnRow0,tnRow1,tnRow3,tnDash0,tnDash1;
- Button tnFullButton { get { return fullscreen; } }
  // Relay state read by AgentTimer_Tick and written by AgentLink: one store for both.
  string remoteIdQuickForDiagnostic,agentSession,agentToken,agentUrl,selectedRemoteReport; bool agentRunning,agentPolling,remoteBusy; string[] approvedAiPlan=new string[0];
  readonly AgentLink agentLink;
@@ -43,7 +42,7 @@ public sealed partial class SupportForm : Form {
   preview=new Label{Dock=DockStyle.Fill,Text="Pronto."};
   layout.Controls.Add(header,0,0); layout.Controls.Add(nav,0,1); layout.Controls.Add(tabs,0,2); layout.Controls.Add(preview,0,3);
   dashboard=Page("Home"); centralPage=Page("RenveRio"); remotePage=Page("Supporto remoto"); diagnosticPage=Page("Diagnostica"); recoveryPage=Page("Recupero dati"); operatorPage=Page("Manutenzione");
-  reportPage=Page("Rapporto IT"); aiPage=Page("Assist AI"); remoteAiPage=Page("Diagnostica remota"); customer=Page("Privacy"); settingsPage=Page("Aggiornamento"); agentPage=Page("Amministrazione");
+  reportPage=Page("Rapporto IT"); aiPage=Page("Assist AI"); remoteAiPage=Page("Diagnostica remota"); privacyPage=Page("Privacy"); settingsPage=Page("Aggiornamento"); agentPage=Page("Amministrazione");
 
   // Dashboard: action buttons, the four AI quick profiles, and the screen with the tiles or the embedded desktop.
   dash=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=3};
@@ -59,11 +58,11 @@ public sealed partial class SupportForm : Form {
   centralGridHost.Controls.Add(centralButtons); central.Controls.Add(centralGridHost); central.Controls.Add(centralStatus);
   remoteHost=new RemoteDesktopHost{Dock=DockStyle.Fill,Visible=false,BackColor=Color.Black};
   screen.Controls.Add(central); screen.Controls.Add(remoteHost);
-  goCentralRemote=Add(actionGrid,"Connetti a un PC"); goCentralTransfer=Add(actionGrid,"Trasferimento file"); goCentralCall=Add(actionGrid,"ID recenti");
-  goCentralAi=Add(actionGrid,"Permesso di accesso"); goCentralAgent=Add(actionGrid,"Analisi AI"); technicianQuick=Add(actionGrid,"Agente tecnico"); customerSupport=Add(actionGrid,"Privacy cliente");
-  quick1=Add(actionGrid,"Recupero dati"); quick2=Add(actionGrid,"Diagnostica"); quick3=Add(actionGrid,"Script guidato AI"); quick4=Add(actionGrid,"Supporto remoto");
+  goCentralRemote=Add(actionGrid,"Connetti a un PC"); goCentralTransfer=Add(actionGrid,"Trasferimento file"); goCentralRecent=Add(actionGrid,"ID recenti");
+  goCentralPermission=Add(actionGrid,"Permesso di accesso"); goCentralAnalysis=Add(actionGrid,"Analisi AI"); technicianQuick=Add(actionGrid,"Agente tecnico"); customerSupport=Add(actionGrid,"Privacy cliente");
+  quickRecovery=Add(actionGrid,"Recupero dati"); quickDiagnostics=Add(actionGrid,"Diagnostica"); quickAiScript=Add(actionGrid,"Script guidato AI"); quickRemoteSupport=Add(actionGrid,"Supporto remoto");
   remoteIdQuick=new TextBox{Width=150}; actionGrid.Controls.Add(new Label{Text="ID remoto:",AutoSize=true,Margin=new Padding(3,10,0,0)}); actionGrid.Controls.Add(remoteIdQuick);
-  startRemoteQuick=Add(actionGrid,"Connetti"); remoteSettingsQuick=Add(actionGrid,"Impostazioni server"); removeRelayQuick=Add(actionGrid,"Rimuovi server RenveRio"); enterRemoteId=Add(actionGrid,"Configura postazione");
+  startRemoteQuick=Add(actionGrid,"Connetti"); remoteSettingsQuick=Add(actionGrid,"Impostazioni server"); removeRelayQuick=Add(actionGrid,"Rimuovi server RenveRio"); configureStation=Add(actionGrid,"Configura postazione");
   attachRemote=Add(actionGrid,"Incorpora desktop"); detachRemote=Add(actionGrid,"Sgancia desktop"); detachRemote.Enabled=false; fullscreen=Add(actionGrid,"SCHERMO INTERO");
   quickWindows=Add(actionGrid,"Controllo Windows remoto"); quickOptimize=Add(actionGrid,"Ottimizza Windows remoto"); quickAi=Add(actionGrid,"Diagnosi AI locale");
 
@@ -99,7 +98,7 @@ public sealed partial class SupportForm : Form {
   opFlow.Controls.Add(Note("File preparati (trascina qui file o cartelle):")); dropZone=new ListBox{Width=700,Height=130,AllowDrop=true}; opFlow.Controls.Add(dropZone);
   dropZone.DragEnter+=delegate(object s,DragEventArgs a){a.Effect=a.Data.GetDataPresent(DataFormats.FileDrop)?DragDropEffects.Copy:DragDropEffects.None;};
   addLocalFiles=Add(opFlow,"Aggiungi file"); addLocalFolder=Add(opFlow,"Aggiungi cartella"); clearStaged=Add(opFlow,"Svuota"); remoteSendFiles=Add(opFlow,"Invia all'ID remoto (Supporto remoto)");
-  gitRemoteSend=Add(opFlow,"Invio remoto"); fileDrop=new Panel(); opFlow.Controls.Add(fileDrop);
+  remoteSend=Add(opFlow,"Invio remoto"); fileDrop=new Panel(); opFlow.Controls.Add(fileDrop);
 
   var repFlow=Flow(reportPage);
   repFlow.Controls.Add(Note("Invia il rapporto diagnostico (locale o remoto selezionato) al server AI configurato in 'Assist AI'."));
@@ -119,7 +118,7 @@ public sealed partial class SupportForm : Form {
   readRemoteReport=Add(raFlow,"Seleziona rapporto per l'AI"); sendRemoteReport=Add(raFlow,"Invia rapporto selezionato all'AI"); remoteAuto=Add(raFlow,"Scansione AI remota completa");
   aiRemoteOutput=Output(raFlow,"In attesa di una richiesta al PC remoto."); remoteWindowsOutput=Output(raFlow,"");
 
-  Flow(customer).Controls.Add(Note("Privacy: i rapporti diagnostici possono contenere nomi del PC, utenti, indirizzi IP e dettagli della rete. Restano su questo PC finche il tecnico non li invia, sempre dopo una conferma. Il cliente puo revocare l'accesso in ogni momento."));
+  Flow(privacyPage).Controls.Add(Note("Privacy: i rapporti diagnostici possono contenere nomi del PC, utenti, indirizzi IP e dettagli della rete. Restano su questo PC finche il tecnico non li invia, sempre dopo una conferma. Il cliente puo revocare l'accesso in ogni momento."));
 
   var setFlow=Flow(settingsPage);
   setFlow.Controls.Add(Note("Gli aggiornamenti sono scaricati solo dal canale firmato RenveRio e verificati con firma RSA e SHA-256."));
@@ -200,7 +199,6 @@ public sealed partial class SupportForm : Form {
   finally{ SetBusy(false); }
  }
  void RemoteAction(string path,string profile){ agentLink.Request(path,profile); }
- void remoteAction(string path,string profile){ RemoteAction(path,profile); }
  Task HealthPost(string path){ RemoteAction(path,"pc"); return Task.FromResult(0); }
  Task RunAiGuidedScript(){ RunAiAutopilot(); return Task.FromResult(0); }
  Task SendReport(){ RunAiAnalysis(); return Task.FromResult(0); }

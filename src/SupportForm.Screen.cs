@@ -96,7 +96,7 @@ namespace RalvaFen
                     WindowState = FormWindowState.Normal;
                     FormBorderStyle = FormBorderStyle.None;
                     WindowState = FormWindowState.Maximized;
-                    tnFullButton.Text = "ESCI DA TUTTO SCHERMO";
+                    fullscreen.Text = "ESCI DA TUTTO SCHERMO";
                 }
                 else
                 {
@@ -120,7 +120,7 @@ namespace RalvaFen
                     // Saved bounds are reapplied only to a normal window, because a maximized one
                     // would ignore them.
                     if (tnSavedState == FormWindowState.Normal) Bounds = tnSavedBounds;
-                    tnFullButton.Text = "SCHERMO INTERO";
+                    fullscreen.Text = "SCHERMO INTERO";
                 }
             }
             finally

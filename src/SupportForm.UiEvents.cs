@@ -27,7 +27,7 @@ namespace RalvaFen
         {
             Button b = MakeLightButton(label);
             // The profile is passed as the request payload, and the remote AI tab is shown first.
-            b.Click += delegate { tabs.SelectedTab = remoteAiPage; remoteAction("/request", profile); };
+            b.Click += delegate { tabs.SelectedTab = remoteAiPage; RemoteAction("/request", profile); };
             quickGrid.Controls.Add(b, col, 0);
         }
 
@@ -43,15 +43,15 @@ namespace RalvaFen
             // Centro di Controllo automatico RenveRio
             goCentralRemote.Click += delegate { tabs.SelectedTab = operatorPage; };
             goCentralTransfer.Click += delegate { tabs.SelectedTab = operatorPage; MessageBox.Show("Inserisci l’ID remoto e premi Apri trasferimento file RenveRio.", Text); };
-            goCentralCall.Click += delegate { tabs.SelectedTab = operatorPage; recentList.Focus(); };
-            goCentralAi.Click += delegate { tabs.SelectedTab = remotePage; };
-            goCentralAgent.Click += delegate { tabs.SelectedTab = aiPage; };
+            goCentralRecent.Click += delegate { tabs.SelectedTab = operatorPage; recentList.Focus(); };
+            goCentralPermission.Click += delegate { tabs.SelectedTab = remotePage; };
+            goCentralAnalysis.Click += delegate { tabs.SelectedTab = aiPage; };
             technicianQuick.Click += delegate { tabs.SelectedTab = agentPage; };
-            customerSupport.Click += delegate { tabs.SelectedTab = customer; };
-            quick1.Click += delegate { tabs.SelectedTab = recoveryPage; };
-            quick2.Click += delegate { tabs.SelectedTab = diagnosticPage; };
-            quick3.Click += async delegate { await RunAiGuidedScript(); };
-            quick4.Click += delegate { tabs.SelectedTab = remotePage; };
+            customerSupport.Click += delegate { tabs.SelectedTab = privacyPage; };
+            quickRecovery.Click += delegate { tabs.SelectedTab = recoveryPage; };
+            quickDiagnostics.Click += delegate { tabs.SelectedTab = diagnosticPage; };
+            quickAiScript.Click += async delegate { await RunAiGuidedScript(); };
+            quickRemoteSupport.Click += delegate { tabs.SelectedTab = remotePage; };
             // Four columns is only the starting value. GridLayout recomputes the columns from the
             // host width.
             centralButtons.ColumnCount = 4;
@@ -106,7 +106,7 @@ namespace RalvaFen
             AddNavButton("Manutenzione", operatorPage);
             AddNavButton("Rapporto IT", reportPage);
             AddNavButton("RenveRio Assist AI", aiPage);
-            AddNavButton("Privacy", customer);
+            AddNavButton("Privacy", privacyPage);
             AddNavButton("Aggiornamento", settingsPage);
             AddNavButton("Amministrazione", agentPage);
             logo.Cursor = Cursors.Hand;
@@ -150,7 +150,7 @@ namespace RalvaFen
             show.Text = "👁️"; show.Width = 28; show.Height = 24;
             show.FlatStyle = FlatStyle.Flat; show.FlatAppearance.BorderSize = 0;
             show.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            show.ForeColor = ChromeForm.C3;
+            show.ForeColor = ChromeForm.Accent;
             password.Width = 200; password.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             int gap = 4;
             // The controls are right-aligned with the password box and stacked below start: eye,
@@ -164,7 +164,7 @@ namespace RalvaFen
                 spoken.Visible = show.Checked;
             };
             password.Parent.Controls.Add(show);
-            gitRemoteSend.Visible = fileDrop.Visible = false;
+            remoteSend.Visible = fileDrop.Visible = false;
             nav.Visible = false;
         }
         private void RemoteSendFile(object s,EventArgs e)
