@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 namespace RalvaFen {
 public sealed partial class SupportForm:Form{

@@ -1,18 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Security;
-using System.Security.Principal;
-using System.ServiceProcess;
 using System.Net;
-using System.Web.Script.Serialization;
-using System.Security.Cryptography.X509Certificates;
 
 namespace RalvaFen
 {

@@ -1,18 +1,6 @@
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
-using System.Security.Principal;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.IO.Compression;
-using System.ServiceProcess;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace RalvaFen

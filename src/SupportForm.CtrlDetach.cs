@@ -1,7 +1,4 @@
 using System.Windows.Forms;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.IO.Compression;
 namespace RalvaFen
 {
     public sealed partial class SupportForm : Form

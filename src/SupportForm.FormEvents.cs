@@ -3,10 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Diagnostics;
-using System.Security.Cryptography;
-using System.Text;
-using System.Web.Script.Serialization;
-using System.IO.Compression;
 namespace RalvaFen
 {
     public sealed partial class SupportForm : Form

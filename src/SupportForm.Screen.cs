@@ -1,9 +1,6 @@
 using System;
 using System.Linq;
 using System.Windows.Forms;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.IO.Compression;
 namespace RalvaFen
 {
     public sealed partial class SupportForm : Form

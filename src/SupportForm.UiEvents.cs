@@ -3,9 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.IO.Compression;
 namespace RalvaFen
 {
     public sealed partial class SupportForm : Form
