@@ -130,7 +130,7 @@ namespace RalvaFen
             if(!persistentConsent.Checked)
             {
                 state.Text="Prima seleziona la casella di autorizzazione sopra il pulsante.";
-                state.ForeColor=System.Drawing.Color.OrangeRed;
+                state.ForeColor=Color.OrangeRed;
                 MessageBox.Show(this,"Seleziona prima la casella di autorizzazione e premi nuovamente ACCETTA CONNESSIONE REMOTA.","RenveRio | Consenso necessario",MessageBoxButtons.OK,MessageBoxIcon.Information);
                 return;
             }
@@ -153,7 +153,7 @@ namespace RalvaFen
                 });
             }
             catch(Exception ex){ failure="Attivazione non completata: "+ex.Message; MessageBox.Show(this,failure+"\r\n\r\nLog tecnico: "+Path.Combine(Program.DataDir,"attivazione.log"),"RenveRio | Attivazione",MessageBoxButtons.OK,MessageBoxIcon.Error); }
-            finally { SetBusy(false); RefreshView(); if(failure!=null){ state.Text="Attivazione fallita - riprova o consulta il log tecnico"; state.ForeColor=System.Drawing.Color.OrangeRed; } }
+            finally { SetBusy(false); RefreshView(); if(failure!=null){ state.Text="Attivazione fallita - riprova o consulta il log tecnico"; state.ForeColor=Color.OrangeRed; } }
         }
 
         async Task RevokeAccess()

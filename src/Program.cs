@@ -222,12 +222,12 @@ namespace RalvaFen
                 var output=p.StandardOutput.ReadToEndAsync();var error=p.StandardError.ReadToEndAsync();
                 // The hard limit is 65 minutes from launch; after that the script is killed and
                 // the run is reported as a timeout.
-                DateTime timeUtc=DateTime.UtcNow.AddMinutes(65);
+                DateTime deadlineUtc=DateTime.UtcNow.AddMinutes(65);
                 // For relay-driven runs, consent is reread about every 1.2 seconds while the script
                 // runs, so revocation kills the repair within roughly that interval.
                 while(!p.WaitForExit(1200))
                 {
-                    if(DateTime.UtcNow>timeUtc){timedOut=true;try{p.Kill();break;}catch{break;}}
+                    if(DateTime.UtcNow>deadlineUtc){timedOut=true;try{p.Kill();break;}catch{break;}}
                     var current=Program.LoadState();
                     if(requireUnattendedConsent&&(!current.Enabled||!current.MaintenanceGranted)){cancelled=true;try{p.Kill();break;}catch{break;}}
                 }
@@ -276,12 +276,12 @@ namespace RalvaFen
                     ValidateRelay(config.Relay);
                     var poll=new Dictionary<string,object>{{"session",config.Session},{"token",config.Token}};
                     string raw=Post(config.Relay,"/poll",poll);
-                    var ser=Program.Json.Deserialize<Dictionary<string,object>>(raw);
-                    bool requested=Convert.ToBoolean(ser["requested"]);
+                    var reply=Program.Json.Deserialize<Dictionary<string,object>>(raw);
+                    bool requested=Convert.ToBoolean(reply["requested"]);
                     if(requested)
                     {
-                        string requestId=Convert.ToString(ser["requestId"]);
-                        string kind=Convert.ToString(ser["kind"]);
+                        string requestId=Convert.ToString(reply["requestId"]);
+                        string kind=Convert.ToString(reply["kind"]);
                         var last=ReadReceipt();
                         // A request id that matches the stored receipt is never run again; only
                         // the earlier report is resent, or a notice asking for manual log review
@@ -305,14 +305,14 @@ namespace RalvaFen
                             if(!Program.LoadState().Enabled||!Program.LoadState().MaintenanceGranted)throw new InvalidOperationException("Autorizzazione revocata.");
                             if(kind=="repair")
                             {
-                                var rawActions=ser["actions"];
+                                var rawActions=reply["actions"];
                                 string[] actions=AiRepairAgent.FilterPlan(rawActions);
                                 if(actions.Length==0)throw new InvalidOperationException("Piano interventi non valido.");
                                 report=RunRepairs(actions)+"\r\nVERIFICA DOPO:\r\n"+SupportForm.RunAgentDiagnostics("pc");
                             }
                             else if(kind=="diagnostic")
                             {
-                                string profile=Convert.ToString(ser["profile"]);
+                                string profile=Convert.ToString(reply["profile"]);
                                 if(!new[]{"pc","printer","server"}.Contains(profile))throw new InvalidOperationException("Profilo non consentito.");
                                 report=SupportForm.RunAgentDiagnostics(profile);
                             }

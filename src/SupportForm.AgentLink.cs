@@ -130,7 +130,7 @@ namespace RalvaFen
                 {
                     try
                     {
-                        await Task.Run(() => agentPost(oldUrl, "/cancel", Program.Json.Serialize(new System.Collections.Generic.Dictionary<string,object>{{"session",oldSession},{"token",oldToken}})));
+                        await Task.Run(() => agentPost(oldUrl, "/cancel", Program.Json.Serialize(new Dictionary<string,object>{{"session",oldSession},{"token",oldToken}})));
                         agentStatus.Text = "Sessione agente revocata";
                     }
                     catch (Exception ex)

@@ -14,7 +14,7 @@ namespace RalvaFen
             if (selectedRemoteReport != null) {
                 MessageBox.Show("Per il PC remoto utilizza Diagnostica remota, Analizza report con AI ed Esegui piano AI. La riparazione sarà richiesta al cliente."); return;
             }
-            if (MessageBox.Show(this, "Avviare la diagnosi completa di QUESTO PC e inviare il rapporto al server AI configurato?\r\n\r\nIl report può includere dati tecnici e nomi di rete. Il piano sarà eseguito solo dopo una seconda conferma.", "Diagnosi e intervento automatico RenveRio", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes) return;
+            if (MessageBox.Show(this, "Avviare la diagnosi completa di QUESTO PC e inviare il rapporto al server AI configurato?\r\n\r\nIl report può includere dati tecnici e nomi di rete. Il piano sarà eseguito solo dopo una seconda conferma.", "Diagnosi e intervento automatico RenveRio", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             // The button stays disabled for the whole run so two runs cannot overlap. The finally
             // block turns it back on after success, error or early exit.
             autopilot.Enabled = false;
