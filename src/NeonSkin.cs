@@ -56,7 +56,6 @@ namespace RalvaFen
 
     static class ChromeForm
     {
-        public static readonly Color Accent = NeonColors.Cyan;
         public static void Window(Form form) { form.BackColor = NeonColors.Night; form.ForeColor = Color.White; form.Font = new Font("Segoe UI", 10F); form.Icon = Program.MakeIcon(); }
         public static void Caption(Form form) { form.Text = "RenveRio Assistenza 0.7.1 | Console tecnico"; }
         /// <summary>

@@ -147,7 +147,7 @@ namespace RalvaFen
             show.Text = "👁️"; show.Width = 28; show.Height = 24;
             show.FlatStyle = FlatStyle.Flat; show.FlatAppearance.BorderSize = 0;
             show.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            show.ForeColor = ChromeForm.Accent;
+            show.ForeColor = NeonColors.Cyan;
             password.Width = 200; password.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             int gap = 4;
             // The controls are right-aligned with the password box and stacked below start: eye,
